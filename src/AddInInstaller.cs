@@ -28,8 +28,7 @@ namespace RegisterAddIn
 
         public override void Install(IDictionary stateSaver)
         {
-            // IsMCE runs outside the try, so its InstallException is not swallowed by the catch
-            // below and stops the install.
+            // IsMCE runs first, so its InstallException stops the install before anything is saved.
             IsMCE();
 
             try
@@ -59,6 +58,7 @@ namespace RegisterAddIn
             }
             catch(Exception)
             {
+                throw;
             }
 
         }
@@ -79,6 +79,7 @@ namespace RegisterAddIn
             }
             catch(Exception)
             {
+                throw;
             }
         }
        
@@ -180,8 +181,11 @@ namespace RegisterAddIn
 			// run and wait for complete
 			//
 			oProcess.Start();
-			// Waits so that registration or unregistration finishes before the installer moves on.
+			// Reads the output to its end, so a full pipe can't block the tool, and waits so that
+			// registration or unregistration finishes before the installer moves on.
+			oProcess.StandardOutput.ReadToEnd();
 			oProcess.WaitForExit();
+			oProcess.Close();
 		}
 
         #endregion

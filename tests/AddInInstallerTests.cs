@@ -49,6 +49,23 @@ public class AddInInstallerTests
         Assert.Equal(new[] { "/allusers " + sFile, "/u /allusers " + sFile }, File.ReadAllLines(s_sLog));
     }
 
+    [Fact]
+    public void InstallAndUninstallFailWhenTheToolCannotStart()
+    {
+        AddInInstaller installer = Installer("3.0", "1", "addin.xml");
+        Hashtable state = new Hashtable();
+        Environment.SetEnvironmentVariable("windir", Path.Combine(s_sTemp, "missing"));
+        try
+        {
+            Assert.ThrowsAny<Exception>(() => installer.Install(state));
+            Assert.ThrowsAny<Exception>(() => installer.Uninstall(state));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("windir", s_sTemp);
+        }
+    }
+
     [Theory]
     [InlineData("2.8")]
     [InlineData("three")]
