@@ -137,10 +137,10 @@ namespace RegisterAddIn
 		/// </summary>
 		private void RegisterApp(bool bRegister, bool bAllUsers, string sRegistrationFile)
 		{
-			StringBuilder args = new StringBuilder();
+			StringBuilder toolPath = new StringBuilder();
 			// The registration tool is looked up under the Windows directory.
-			args.Append(Environment.GetEnvironmentVariable("windir"));
-			args.Append(@"\ehome\registermceapp.exe");
+			toolPath.Append(Environment.GetEnvironmentVariable("windir"));
+			toolPath.Append(@"\ehome\registermceapp.exe");
 
 			//
 			// build up the args string
@@ -166,7 +166,7 @@ namespace RegisterAddIn
 			//
 			// setup the process
 			//
-			ProcessStartInfo oProcInfo = new ProcessStartInfo(args.ToString(), builder.ToString());
+			ProcessStartInfo oProcInfo = new ProcessStartInfo(toolPath.ToString(), builder.ToString());
 			oProcInfo.CreateNoWindow = true;
 			oProcInfo.RedirectStandardOutput = true;
 			oProcInfo.UseShellExecute = false;
