@@ -155,7 +155,7 @@ namespace RegisterAddIn
 				builder.Append("/allusers ");
 			}
 
-			FileInfo fileInfo = new FileInfo((string)Context.Parameters[s_sAssemblyPathFlag]);
+			FileInfo fileInfo = new FileInfo(Context.Parameters[s_sAssemblyPathFlag]);
             // Quotes are removed because the path is wrapped in quotes below, and a quote inside
             // it would end the argument early.
             string sSafeRegistrationFile = (sRegistrationFile == null) ? null : sRegistrationFile.Replace("\"", string.Empty);
